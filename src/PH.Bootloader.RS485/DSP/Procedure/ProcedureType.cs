@@ -1,0 +1,8 @@
+namespace PH.Bootloader.RS485.DSP.Procedure
+{
+    public enum ProcedureType
+    {
+        CheckDevice,
+        Upload
+    }
+}

@@ -1,0 +1,7 @@
+namespace PH.Bootloader.RS485
+{
+    public enum DeviceType
+    {
+        DSP_PSU
+    }
+}
