@@ -290,7 +290,12 @@ namespace PH.Bootloader.RS485.DSP
                     return this.failure;
                 }
 
-                this.worker.ReportProgress((offset + count) * 100 / this.image.Length);
+                // Only a new percentage is reported, so a fast line does not flood the window.
+                int percentage = (int)((offset + count) * 100L / this.image.Length);
+                if (percentage != (int)(offset * 100L / this.image.Length))
+                {
+                    this.worker.ReportProgress(percentage);
+                }
             }
 
             ushort sum = (ushort)this.image.Sum(b => (int)b);
