@@ -24,6 +24,15 @@ namespace DSPBootloader.Tests
             this.bootloader.ProcedureCompleted += (sender, procType, result) => this.result = result;
         }
 
+        // As the window joins them: the port is handed on once it is open.
+        private SerialPortHandler OpenPort()
+        {
+            SerialPortHandler port = new SerialPortHandler(300);
+            port.Open(Line.PortName, 115200);
+            this.bootloader.AssignComPort(port);
+            return port;
+        }
+
         private BootloadResult UploadAndWait(params string[] hexFile)
         {
             this.result = null;
@@ -38,9 +47,7 @@ namespace DSPBootloader.Tests
         {
             Line.Run(form =>
             {
-                SerialPortHandler port = new SerialPortHandler(300);
-                port.Open(Line.PortName, 115200);
-                this.bootloader.AssignComPort(port);
+                SerialPortHandler port = this.OpenPort();
                 this.bootloader.IsCanAgent = true;
 
                 Assert.Equal(BootloadResult.Uploaded, this.UploadAndWait(Line.Firmware));
@@ -60,9 +67,7 @@ namespace DSPBootloader.Tests
         {
             Line.Run(form =>
             {
-                SerialPortHandler port = new SerialPortHandler(300);
-                port.Open(Line.PortName, 115200);
-                this.bootloader.AssignComPort(port);
+                SerialPortHandler port = this.OpenPort();
 
                 // As the window does when the port closes; 32 KiB take 256 writes.
                 this.bootloader.ProcedureProgressChanged += (sender, procType, percentage) =>

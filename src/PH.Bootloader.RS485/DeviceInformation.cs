@@ -6,9 +6,8 @@ namespace PH.Bootloader.RS485
     public class DeviceInformation
     {
         public static readonly DeviceInformation C1P1 = new DeviceInformation("C1P1", DeviceType.DSP_PSU, 1, 0x3E8000);
-        public static readonly DeviceInformation C1P2 = new DeviceInformation("C1P2", DeviceType.DSP_PSU, 2, 0x3E8000);
 
-        private static readonly DeviceInformation[] Devices = { C1P1, C1P2 };
+        private static readonly DeviceInformation[] Devices = { C1P1, new DeviceInformation("C1P2", DeviceType.DSP_PSU, 2, 0x3E8000) };
 
         private DeviceInformation(string name, DeviceType type, byte nodeAddress, uint metaBlockAddress)
         {
