@@ -155,6 +155,8 @@ namespace DSPBootloader
                 this.LoadFilePath.Text = ofd.FileName;
                 this.bootloader.ParseHexToMemory(this.targetDevice, ofd.FileName);
             }
+
+            ofd.Dispose();
         }
 
         private void UpgradeBTN_Click(object sender, EventArgs e)
