@@ -60,7 +60,7 @@ namespace DSPBootloader
         {
             // The bootloader event handlers below write to controls directly, without Invoke.
             Form1.CheckForIllegalCrossThreadCalls = false;
-            this.Text += string.Format(" {0}{1}", "V", Assembly.GetEntryAssembly().GetName().Version);
+            this.Text += string.Format(" V{0}", Assembly.GetEntryAssembly().GetName().Version);
             //Create default device
             this.targetDevice = DeviceInformation.C1P1;
             //Create Serial port handler

@@ -194,9 +194,9 @@ namespace PH.Bootloader.RS485.DSP
 
         private void Worker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            if (e.UserState is string)
+            if (e.UserState is string message)
             {
-                this.MessageShown?.Invoke(this, (string)e.UserState);
+                this.MessageShown?.Invoke(this, message);
             }
             else
             {
